@@ -82,7 +82,7 @@ namespace MMCustomAction
 					MessageBoxIcon.Error);
 				// Rethrows with the original stack so the installer framework fails the install
 				// and rolls it back.
-				WritetoLog(message + "/nError Stack: " + e.StackTrace);
+				WritetoLog(message + "\nError Stack: " + e.StackTrace);
 				throw ;
 			}
 			finally
@@ -425,7 +425,7 @@ namespace MMCustomAction
 					string message = m_resource.GetString("AnyGACRemoveException") ;
 					string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 					message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-					WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+					WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 					ShowException(message, strCaption);
 				}					
 				catch( System.Security.SecurityException exception )
@@ -433,7 +433,7 @@ namespace MMCustomAction
 					string message = m_resource.GetString("AnyGACRemoveException") ;
 					string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 					message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-					WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+					WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 					ShowException(message, strCaption);
 				}
 				catch( System.ArgumentNullException exception )
@@ -441,7 +441,7 @@ namespace MMCustomAction
 					string message = m_resource.GetString("AnyGACRemoveException") ;
 					string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 					message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-					WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+					WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 					ShowException(message, strCaption);
 				}
 				catch( System.ArgumentException exception )
@@ -449,7 +449,7 @@ namespace MMCustomAction
 					string message = m_resource.GetString("AnyGACRemoveException") ;
 					string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 					message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-					WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+					WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 					ShowException(message, strCaption);
 				}
 				catch( System.IO.FileLoadException exception )
@@ -457,7 +457,7 @@ namespace MMCustomAction
 					string message = m_resource.GetString("AnyGACRemoveException") ;
 					string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 					message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-					WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+					WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 					ShowException(message, strCaption);
 				}
 				catch( System.BadImageFormatException exception )
@@ -465,7 +465,7 @@ namespace MMCustomAction
 					string message = m_resource.GetString("AnyGACRemoveException") ;
 					string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 					message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-					WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+					WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 					ShowException(message, strCaption);
 				}
 				catch( Exception exception )
@@ -473,7 +473,7 @@ namespace MMCustomAction
 					string message = m_resource.GetString("NotypeSepecified") ;
 					string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 					message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-					WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+					WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 					ShowException(message, strCaption);
 				}
 			}
@@ -496,7 +496,7 @@ namespace MMCustomAction
 				string message = m_resource.GetString("NotypeSepecified") ;
 				string strCaption = m_resource.GetString("resourceCaptionName", CultureInfo.CurrentCulture);
 				message = String.Format(CultureInfo.CurrentCulture,message, exception.Message, exception.StackTrace) ;
-				WritetoLog(message + "/nError Stack: " + exception.StackTrace);
+				WritetoLog(message + "\nError Stack: " + exception.StackTrace);
 				ShowException(message, strCaption);
 			}
 		}
