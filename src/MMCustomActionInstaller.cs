@@ -137,7 +137,7 @@ namespace MMCustomAction
                 {
                     showmessage("Message: " + e1.Message + ". Stack:" + e1.StackTrace);
                     WritetoLog("Message: " + e1.Message + ". Stack:" + e1.StackTrace);
-                    throw e1;
+                    throw;
                 }
             }
             else
@@ -160,6 +160,7 @@ namespace MMCustomAction
             RegistryKey HKCU = Registry.CurrentUser;
             RegistryKey InteropKey = HKCU.OpenSubKey(INTEROPREGPATH);
             string strTargetDir = InteropKey.GetValue("TARGETDIR").ToString();
+            InteropKey.Close();
             return strTargetDir;
 
         }
@@ -257,9 +258,9 @@ namespace MMCustomAction
 
 			
             
-            //converting the versions to integers
-            int iCurrent = System.Convert.ToInt32(currentPIAversion.Replace(".", ""));
-            int iExisting = System.Convert.ToInt32(installedPIAversion.Replace(".", ""));
+            //converting the versions to Version objects, which compare part by part
+            Version iCurrent = new Version(currentPIAversion);
+            Version iExisting = new Version(installedPIAversion);
 
             if (iCurrent == iExisting)
             {
@@ -347,12 +348,15 @@ namespace MMCustomAction
             if (RootTypeLibKey != null)
             {
                 RegistryKey TypeLibKey = RootTypeLibKey.OpenSubKey(guid);
+                RootTypeLibKey.Close();
                 if (TypeLibKey != null)
                 {
                     RegistryKey VersionKey = TypeLibKey.OpenSubKey(version);
+                    TypeLibKey.Close();
                     if (VersionKey != null)
                     {
                         Object paname = VersionKey.GetValue("PrimaryInteropAssemblyName");
+                        VersionKey.Close();
                         if (paname != null)
                         {
                             interopfilename = paname.ToString();

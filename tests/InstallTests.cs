@@ -61,16 +61,18 @@ namespace MMCustomAction.Tests
 		}
 
 		[Theory]
-		[InlineData(true, "> exististing version")]
-		[InlineData(false, "IsPIAInstalled returned false")]
-		public void OlderRegisteredVersionIsReplaced(bool olderInGac, string reason)
+		[InlineData("6.1.809", true, "> exististing version")]
+		[InlineData("6.2.3.700", true, "> exististing version")]
+		[InlineData("6.1.809", false, "IsPIAInstalled returned false")]
+		public void OlderRegisteredVersionIsReplaced(string version, bool olderInGac, string reason)
 		{
+			Build("old/" + version + "/" + Interop, version, "");
 			Directory.CreateDirectory(Path.GetDirectoryName(Registered));
 			File.WriteAllText(Registered, "<values><value name=\"PrimaryInteropAssemblyName\" type=\"string\">"
-				+ AssemblyName.GetAssemblyName(Path.Combine(Interops, "old", "6.1.809", Interop + ".dll")).FullName + "</value></values>");
+				+ AssemblyName.GetAssemblyName(Path.Combine(Interops, "old", version, Interop + ".dll")).FullName + "</value></values>");
 			if (olderInGac)
 			{
-				GacInstall("old/6.1.809/" + Interop);
+				GacInstall("old/" + version + "/" + Interop);
 			}
 
 			string log = Install();
