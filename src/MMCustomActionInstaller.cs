@@ -99,8 +99,7 @@ namespace MMCustomAction
 			string strinterop1filepath = strApplicationfolderpath + @"Elnerex\Interop\new\Elnerex.MindManager.Interop.dll";
 			// False also covers any failure while reading the new library, so errors there skip
 			// the whole replacement silently apart from the log.
-			bool val = IsNewPIArequired();
-            if (val) 
+            if (IsNewPIArequired()) 
             {
 				WritetoLog("IsNewPIARequired returned true");            
                 RegistrationServices regsrvc = new RegistrationServices();
@@ -157,8 +156,7 @@ namespace MMCustomAction
         private string GetTARGETDIR()
         {
             //Get the value of the registry entry based on the path.
-            RegistryKey HKCU = Registry.CurrentUser;
-            RegistryKey InteropKey = HKCU.OpenSubKey(INTEROPREGPATH);
+            RegistryKey InteropKey = Registry.CurrentUser.OpenSubKey(INTEROPREGPATH);
             string strTargetDir = InteropKey.GetValue("TARGETDIR").ToString();
             InteropKey.Close();
             return strTargetDir;
@@ -174,7 +172,6 @@ namespace MMCustomAction
             try
             {
                 string strinterop1filepath = strApplicationfolderpath + @"Elnerex\Interop\new\Elnerex.MindManager.Interop.dll";
-                bool ret = false;
                 Assembly assem = Assembly.LoadFile(strinterop1filepath);
                 string newmajorminorversion = "";
                 string typelibguid = "";
@@ -196,19 +193,16 @@ namespace MMCustomAction
                     }
                 }
                 
-                bool retvalidate = ValidateVersions(assem, typelibguid, newmajorminorversion);
-                if (retvalidate)
+                if (ValidateVersions(assem, typelibguid, newmajorminorversion))
                 {
 					WritetoLog("ValidateVersions returned true");
-                    ret = false;
+                    return false;
                 }
                 else
                 {
 					WritetoLog("ValidateVersions returned false");
-                    ret = true;
+                    return true;
                 }
-
-                return ret;
             }
 
             catch (Exception e)
@@ -228,8 +222,7 @@ namespace MMCustomAction
 			WritetoLog("In Validate Version, typelibguid is " + typelibguid + 
 					" and the typelibversion is " + typelibversion);
             WritetoLog("Validate Version: assem full name is " + assem.FullName);
-            string pialongversionstring = assem.FullName;
-            string currentPIAversion = GetOnlyVersionfromVersionLongString(pialongversionstring);
+            string currentPIAversion = GetOnlyVersionfromVersionLongString(assem.FullName);
             
             //Get the PIA file that is registered in the registry.
             string interopfileversionstring = GetExistingMMInteropFileVersion(("{"+typelibguid+"}"), typelibversion);
@@ -290,7 +283,7 @@ namespace MMCustomAction
             {
                 // Tries to bind by full display name. A bind failure of any kind counts as not
                 // installed.
-                Assembly assem = Assembly.Load(interopfileversionstring);
+                Assembly.Load(interopfileversionstring);
             }
             catch (System.Security.SecurityException se)
             {
@@ -318,20 +311,13 @@ namespace MMCustomAction
 
         private string GetOnlyVersionfromVersionLongString(string longPIAversionstring)
         {
-            string StrComma = ",";
-            char[] delimitercomma = StrComma.ToCharArray();
-
-            string StrEqual = "=";
-            char[] delimiterequal = StrEqual.ToCharArray();
-
-            string[] words = longPIAversionstring.Split(delimitercomma);
+            string[] words = longPIAversionstring.Split(',');
             foreach (string s in words)
             {
                 if (s.ToLower().IndexOf("version") != -1)
                 {
                     // Throws IndexOutOfRangeException if the matched part contains no "=".
-                    string version = s.Split(delimiterequal).GetValue(1).ToString();
-                    return version;
+                    return s.Split('=')[1];
                 }
             }
             return null;
@@ -416,9 +402,8 @@ namespace MMCustomAction
 			//List of versions corresponding to version of MindManager
 			string [] versionlist = new string []{"6.0.664","6.1.809"};
 
-			string strPATHtoRemove = string.Empty;
 			foreach(string version in versionlist ) {
-			    strPATHtoRemove  = string.Format("{0}Elnerex\\Interop\\old\\{1}\\Elnerex.MindManager.Interop.dll", strApplicationfolderpath , version);
+			    string strPATHtoRemove = string.Format("{0}Elnerex\\Interop\\old\\{1}\\Elnerex.MindManager.Interop.dll", strApplicationfolderpath , version);
 			    try
 				{
                     showmessage("removing: " + strPATHtoRemove);
