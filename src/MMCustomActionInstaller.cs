@@ -96,7 +96,7 @@ namespace MMCustomAction
 
 		private void AddNewMMInteropFiletoGAC(System.EnterpriseServices.Internal.Publish publish)
 		{
-			string strinterop1filepath = strApplicationfolderpath + @"Elnerex\Interop\new\Elnerex.MindManager.Interop.dll";
+			string strinteropfilepath = strApplicationfolderpath + @"Elnerex\Interop\new\Elnerex.MindManager.Interop.dll";
 			// False also covers any failure while reading the new library, so errors there skip
 			// the whole replacement silently apart from the log.
             if (IsNewPIArequired()) 
@@ -105,7 +105,7 @@ namespace MMCustomAction
                 RegistrationServices regsrvc = new RegistrationServices();
                 // LoadFile locks the file for the rest of the process, and IsNewPIArequired has
                 // already loaded the same path once.
-                Assembly assem = Assembly.LoadFile(strinterop1filepath);
+                Assembly assem = Assembly.LoadFile(strinteropfilepath);
 
             try
             {
@@ -113,17 +113,17 @@ namespace MMCustomAction
                     // new file, which the next run reads back through
                     // GetExistingMMInteropFileVersion.
                     regsrvc.RegisterAssembly(assem, AssemblyRegistrationFlags.None);
-                    publish.GacInstall(strinterop1filepath);
-                    string strPathInterop2 = strApplicationfolderpath + @"Elnerex\Interop\new\policy6.0\policy.6.0.Elnerex.MindManager.Interop.dll";
-                    string strPathInterop3 = strApplicationfolderpath + @"Elnerex\Interop\new\policy6.1\policy.6.1.Elnerex.MindManager.Interop.dll";
-                    showmessage("calling policy gac install: " + strPathInterop3);
+                    publish.GacInstall(strinteropfilepath);
+                    string strPathPolicy60 = strApplicationfolderpath + @"Elnerex\Interop\new\policy6.0\policy.6.0.Elnerex.MindManager.Interop.dll";
+                    string strPathPolicy61 = strApplicationfolderpath + @"Elnerex\Interop\new\policy6.1\policy.6.1.Elnerex.MindManager.Interop.dll";
+                    showmessage("calling policy gac install: " + strPathPolicy61);
 					// Old copies are removed only after the new library is in the GAC, so some
 					// version stays resolvable throughout. The policy files go in afterwards to
 					// redirect old references.
 					RemoveOldMMInteropFileFromGAC(publish);
-					publish.GacInstall(strPathInterop3);
+					publish.GacInstall(strPathPolicy61);
                     showmessage("Installing the second PIA");
-                    publish.GacInstall(strPathInterop2);
+                    publish.GacInstall(strPathPolicy60);
 					WritetoLog("calling RemoveOldMMpolicyFileFromGAC");
 					// Removes the old 6.0 policy only after the new 6.0 policy is installed above.
 					RemoveOldMMpolicyFileFromGAC(publish);
@@ -171,8 +171,8 @@ namespace MMCustomAction
         {
             try
             {
-                string strinterop1filepath = strApplicationfolderpath + @"Elnerex\Interop\new\Elnerex.MindManager.Interop.dll";
-                Assembly assem = Assembly.LoadFile(strinterop1filepath);
+                string strinteropfilepath = strApplicationfolderpath + @"Elnerex\Interop\new\Elnerex.MindManager.Interop.dll";
+                Assembly assem = Assembly.LoadFile(strinteropfilepath);
                 string newmajorminorversion = "";
                 string typelibguid = "";
 
@@ -252,19 +252,19 @@ namespace MMCustomAction
 			
             
             //converting the versions to Version objects, which compare part by part
-            Version iCurrent = new Version(currentPIAversion);
-            Version iExisting = new Version(installedPIAversion);
+            Version newversion = new Version(currentPIAversion);
+            Version existingversion = new Version(installedPIAversion);
 
-            if (iCurrent == iExisting)
+            if (newversion == existingversion)
             {
-				WritetoLog("Validate Version: new version " + iCurrent + " == exististing version " + iExisting);				
+				WritetoLog("Validate Version: new version " + newversion + " == exististing version " + existingversion);				
                 return true;
             }
             else
             {
-                if (iCurrent > iExisting)
+                if (newversion > existingversion)
                 {
-					WritetoLog("Validate Version: new version " + iCurrent + " > exististing version " + iExisting);				
+					WritetoLog("Validate Version: new version " + newversion + " > exististing version " + existingversion);				
                     return false;
                 }
                 else
